@@ -329,8 +329,8 @@ namespace eTransmitForRevitDB
                 if(m_isMainModel && value == false) {
                     throw new System.InvalidOperationException("The main model must be included");
                 }
-                // Once a file has succeeded, the flag is frozen. Even setting it to true throws.
-                if (m_fileTransmissionStatus == FileTransmissionStatus.Succeeded) {
+                // Once a file has succeeded, it can't be un-included.
+                if (m_fileTransmissionStatus == FileTransmissionStatus.Succeeded && value == false) {
                     throw new System.InvalidOperationException("Cannot un-include a file that has already been transmitted");
                 }
                 m_included = value;

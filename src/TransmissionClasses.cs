@@ -522,6 +522,13 @@ namespace eTransmitForRevitDB
 
                         m_files.Add(childNode);
 
+                        // The child was appended just above, so its index is m_files.Count - 1.
+                        // This must run before any other node is added, and before GetSourceModels
+                        // below, which walks up from the child's parents.
+                        node.AddChild(m_files.Count - 1);
+
+                        childNode.AddParent(currentNodeIdx);
+
                         string shortName = childReferencedFile.GetShortName();
 
                         // Determine what the source models are for the child file.
@@ -540,12 +547,6 @@ namespace eTransmitForRevitDB
                         {
                            m_pathMaps[rootPath].Add(shortName, childReferencedFile.GetPath());
                         }
-
-                        // The child was appended just above, so its index is m_files.Count - 1.
-                        // This must run before any other node is added.
-                        node.AddChild(m_files.Count - 1);
-
-                        childNode.AddParent(currentNodeIdx);
 
                         if (FileAdded != null)
                         {
@@ -627,9 +628,11 @@ namespace eTransmitForRevitDB
          // For each root node, visit it and add its children with DFS
          for (int rootModelIndex = 0; rootModelIndex < m_rootModelsCount; rootModelIndex++)
          {
-            // The cancellation result is ignored here, so a cancel request stops only the current
-            // root. The next root is still expanded.
-            AddNode(rootModelIndex, ref globallyDoneNodes, ref handler, revitApp, ref additionalFiles);
+            // A cancel request ends the construction, so no further root is expanded.
+            if (!AddNode(rootModelIndex, ref globallyDoneNodes, ref handler, revitApp, ref additionalFiles))
+            {
+               return;
+            }
          }
       }
 

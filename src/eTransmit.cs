@@ -225,8 +225,11 @@ namespace eTransmitForRevitDB
 
             IEnumerator<AReferencedFile> e = graph.GetEnumerator();
 
-            while (e.MoveNext())
+            // Set when the error handler asks to transmit the current file again at once.
+            bool retryFile = false;
+            while (retryFile || e.MoveNext())
             {
+                retryFile = false;
                 // This is reset for each file. With several output folders, the last copy's
                 // upgrade result is kept.
                 UpgradeFailureType upgradeFailureType = UpgradeFailureType.UpgradeNotSelected;
@@ -296,6 +299,23 @@ namespace eTransmitForRevitDB
                         }
 
                         toBeTransmitted.UpgradeFailureType = upgradeFailureType;
+
+                        // A failed file goes to the error handler, which skips it, retries it or
+                        // leaves the remaining files NotTried.
+                        if (toBeTransmitted.GetTransmissionStatus() == FileTransmissionStatus.Failed)
+                        {
+                            AReferencedFile failedFile = toBeTransmitted;
+                            ErrorHandlerResult answer = handler.HandleTransmissionError(ref failedFile, ref graph);
+                            if (answer == ErrorHandlerResult.AbortRemainingFiles)
+                            {
+                                break;
+                            }
+                            retryFile = answer == ErrorHandlerResult.RetryThisFile;
+                            if (retryFile)
+                            {
+                                toBeTransmitted.SetTransmissionStatus(FileTransmissionStatus.NotTried);
+                            }
+                        }
                     }
                 }
             }

@@ -83,5 +83,32 @@ namespace eTransmitForRevitDB.Tests
             Assert.Equal(3, graph.GetIncludedFileCount());
             Assert.Equal(mains + 3, graph.GetTotalIncludedFileSize());
         }
+
+        /// <summary>
+        /// Cancels at the first question only.
+        /// </summary>
+        private class CancelOnceHandler : TransmissionCallbackHandler
+        {
+            private int m_questions;
+
+            public override bool CancelOperation()
+            {
+                return ++m_questions == 1;
+            }
+        }
+
+        [Fact]
+        public void ACancelEndsTheBuildBeforeTheNextMainModel()
+        {
+            string dir = Models.NewFolder();
+            File.WriteAllText(dir + "/site.dwg", "DWG");
+            string first = Models.Write(dir + "/First.rvt", Models.Link(1, "CADLink", dir + "/site.dwg"));
+            string second = Models.Write(dir + "/Second.rvt", Models.Link(1, "CADLink", dir + "/site.dwg"));
+            IList<string> additionalFiles = new List<string>();
+
+            TransmissionGraph graph = Models.Graph(new Application(), new CancelOnceHandler(), ref additionalFiles, first, second);
+
+            Assert.Equal(2, graph.Count);
+        }
     }
 }

@@ -55,5 +55,82 @@ namespace eTransmitForRevitDB.Tests
             Assert.Equal(new[] { "Second.rvt", "Shared.rvt" }, Directory.GetFiles(output + "/Second").Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal(("Shared.rvt", "Relative", "Loaded"), Models.LinkOf(output + "/Second/Second.rvt", 1));
         }
+
+        [Fact]
+        public void ASecondLinkWithTheSameShortNameKeepsItsOwnPathUnloaded()
+        {
+            string dir = Models.NewFolder();
+            string first = Models.Write(dir + "/a/Door.rvt", "");
+            string second = Models.Write(dir + "/b/Door.rvt", "");
+            string main = Models.Write(dir + "/Main.rvt", Models.Link(1, "RevitLink", first) + Models.Link(2, "RevitLink", second));
+            Application revitApp = new Application();
+            TransmissionGraph graph = Models.Graph(revitApp, main);
+
+            new eTransmit(revitApp).TransmitFiles(graph, new TransmissionOptions(dir + "/out", Models.LinkTypes), new TransmissionCallbackHandler());
+
+            Assert.Equal(("Door.rvt", "Relative", "Loaded"), Models.LinkOf(dir + "/out/Main/Main.rvt", 1));
+            Assert.Equal((second, "Absolute", "Unloaded"), Models.LinkOf(dir + "/out/Main/Main.rvt", 2));
+        }
+
+        /// <summary>
+        /// Answers each failure with the given result, writing the missing file before a retry.
+        /// </summary>
+        private class AnsweringHandler : TransmissionCallbackHandler
+        {
+            internal ErrorHandlerResult Answer;
+            internal int Failures;
+            internal bool PackageDone;
+
+            public override ErrorHandlerResult HandleTransmissionError(ref AReferencedFile file, ref TransmissionGraph graph)
+            {
+                Failures++;
+                if (Answer == ErrorHandlerResult.RetryThisFile)
+                {
+                    File.WriteAllText(file.GetLongName(), "DWG");
+                }
+                return Failures == 1 ? Answer : ErrorHandlerResult.SkipThisFile;
+            }
+
+            public override void PostTransmitPackage(TransmissionGraph graph, TransmissionOptions options)
+            {
+                PackageDone = true;
+            }
+        }
+
+        [Theory]
+        [InlineData(ErrorHandlerResult.SkipThisFile, FileTransmissionStatus.Failed, FileTransmissionStatus.Succeeded)]
+        [InlineData(ErrorHandlerResult.RetryThisFile, FileTransmissionStatus.Succeeded, FileTransmissionStatus.Succeeded)]
+        [InlineData(ErrorHandlerResult.AbortRemainingFiles, FileTransmissionStatus.Failed, FileTransmissionStatus.NotTried)]
+        public void TheErrorHandlerDecidesWhatFollowsAFailure(ErrorHandlerResult answer, FileTransmissionStatus failing, FileTransmissionStatus next)
+        {
+            string dir = Models.NewFolder();
+            File.WriteAllText(dir + "/site.dwg", "DWG");
+            string main = Models.Write(dir + "/Main.rvt", Models.Link(1, "CADLink", dir + "/late.dwg") + Models.Link(2, "CADLink", dir + "/site.dwg"));
+            Application revitApp = new Application();
+            TransmissionGraph graph = Models.Graph(revitApp, main);
+            AnsweringHandler handler = new AnsweringHandler { Answer = answer };
+
+            Assert.True(new eTransmit(revitApp).TransmitFiles(graph, new TransmissionOptions(dir + "/out", Models.LinkTypes), handler));
+
+            Assert.Equal(1, handler.Failures);
+            Assert.True(handler.PackageDone);
+            Assert.Equal(failing, Models.Node(graph, dir + "/late.dwg").GetTransmissionStatus());
+            Assert.Equal(next, Models.Node(graph, dir + "/site.dwg").GetTransmissionStatus());
+        }
+
+        [Fact]
+        public void OnlyUnincludingATransmittedFileIsRefused()
+        {
+            string dir = Models.NewFolder();
+            File.WriteAllText(dir + "/site.dwg", "DWG");
+            string main = Models.Write(dir + "/Main.rvt", Models.Link(1, "CADLink", dir + "/site.dwg"));
+            Application revitApp = new Application();
+            TransmissionGraph graph = Models.Graph(revitApp, main);
+            new eTransmit(revitApp).TransmitFiles(graph, new TransmissionOptions(dir + "/out", Models.LinkTypes), new TransmissionCallbackHandler());
+            AReferencedFile site = Models.Node(graph, dir + "/site.dwg");
+
+            site.Included = true;
+            Assert.Throws<System.InvalidOperationException>(() => site.Included = false);
+        }
     }
 }
