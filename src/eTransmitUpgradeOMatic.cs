@@ -159,15 +159,14 @@ namespace eTransmitForRevitDB
                 return UpgradeFailureType.UnableToOpenDocument;
             }
 
-            // Each later step overwrites this, so only the last step that ran decides the result:
-            // a failed view deletion followed by a successful purge reports success.
+            // The first failing step's value is kept; the later steps still run.
             UpgradeFailureType retVal = UpgradeFailureType.UpgradeSucceeded;
 
             //page removal
             if (options.SheetOptions == SheetOptions.SelectTypes)
             {
                 //Remove types which are excluded in options
-                deleteCertainTypesOfView(revitDoc, options.CustomizedViewTypes.getExcludedviews(), !options.DeleteSheets);
+                retVal = keepFirstFailure(retVal, deleteCertainTypesOfView(revitDoc, options.CustomizedViewTypes.getExcludedviews(), !options.DeleteSheets));
             }
 
             // These checks are independent ifs, so DeleteSheets can still run after views not on
@@ -175,7 +174,7 @@ namespace eTransmitForRevitDB
             if (options.SheetOptions == SheetOptions.OnlyViewsOnSheets)
             {
                 //Remove views not on sheets
-                retVal = deleteViewsNotOnSheet(revitDoc);
+                retVal = keepFirstFailure(retVal, deleteViewsNotOnSheet(revitDoc));
             }
 
             // Runs after view filtering; sheets deleted here were still counted as keepers when
@@ -183,7 +182,7 @@ namespace eTransmitForRevitDB
             if (options.DeleteSheets)
             {
                 //Remove all sheets
-                retVal = deleteSheets(revitDoc);
+                retVal = keepFirstFailure(retVal, deleteSheets(revitDoc));
             }
 
             //If the document has no user view left, add a drafting view so that it still holds a view.
@@ -199,7 +198,7 @@ namespace eTransmitForRevitDB
             {
                 // Purging runs last, after views and sheets are gone, so content that only they
                 // used is now unused.
-                retVal = purgeUnused(revitDoc);
+                retVal = keepFirstFailure(retVal, purgeUnused(revitDoc));
             }
 
             //Resave and close
@@ -217,19 +216,21 @@ namespace eTransmitForRevitDB
                     asOpt.SetWorksharingOptions(wOpt);
                 }
 
-                // A failed save is only journaled; the document is still closed and the earlier
-                // step result is returned.
+                // A failed save is reported unless an earlier step failed; the document is still
+                // closed.
                 revitDoc.SaveAs(docPath, asOpt);
             }
             catch (Autodesk.Revit.Exceptions.InvalidOperationException ioEx)
             {
                 m_revitApp.WriteJournalComment("eTransmit - unable to save document " + docPath +
                         " after upgrade. Extended message follows: " + ioEx.Message, true);
+                retVal = keepFirstFailure(retVal, UpgradeFailureType.UnableToSaveDocument);
             }
             catch (Exception e)
             {
                 m_revitApp.WriteJournalComment("eTransmit - unable to save document " + docPath +
                         " after upgrade. Unexpected error occurred. Extended message follows: " + e.Message, true);
+                retVal = keepFirstFailure(retVal, UpgradeFailureType.UnableToSaveDocument);
             }
 
             try
@@ -306,6 +307,13 @@ namespace eTransmitForRevitDB
             }
 
             return retVal;
+        }
+
+        //Keep the value of the first step that failed; a step's own value counts only while every
+        //earlier step succeeded.
+        private static UpgradeFailureType keepFirstFailure(UpgradeFailureType soFar, UpgradeFailureType step)
+        {
+            return soFar == UpgradeFailureType.UpgradeSucceeded ? step : soFar;
         }
 
         //Equivalent to Revit UI Manage tab-> Purge Unused
@@ -503,9 +511,9 @@ namespace eTransmitForRevitDB
 
                     ElementId goParent = GetParentViewId(v);
 
-                    // GetParentViewId returns InvalidElementId, never null, so a view without a
-                    // dependency parent also adds InvalidElementId to the list.
-                    if (goParent != null)
+                    // GetParentViewId returns InvalidElementId, never null, for a view without a
+                    // dependency parent.
+                    if (goParent != Autodesk.Revit.DB.ElementId.InvalidElementId)
                     {
                         viewsOnSheets.Add(goParent);
                     }

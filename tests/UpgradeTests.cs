@@ -124,5 +124,47 @@ namespace eTransmitForRevitDB.Tests
             Assert.Equal(new[] { "Interior : Level 1 : 1" }, errors[2].AdditionalElems);
             Assert.Equal(new[] { "Door 900 : 11" }, errors[1].Elems);
         }
+
+        [Theory]
+        [InlineData(SheetOptions.SelectTypes)]
+        [InlineData(SheetOptions.OnlyViewsOnSheets)]
+        public void AFailedViewStepIsReportedThoughThePurgeStillRuns(SheetOptions sheetOptions)
+        {
+            string stuck = "<Element Id=\"16\" Class=\"View\" Name=\"Level 3\" ViewType=\"FloorPlan\" NonDeletable=\"true\"/>";
+
+            var result = Upgrade(Views + Content + stuck, false, options =>
+            {
+                options.IncludeSheetsOptions = sheetOptions;
+                options.CustomizedViewTypes.excludeViewType("FloorPlans");
+                options.PurgeUnused = true;
+            });
+
+            Assert.Equal(UpgradeFailureType.UnableToDeleteViewsNotOnSheets, result.Graph.GetMainModels().Single().UpgradeFailureType);
+            Assert.Equal(Ids(null, Views + stuck).Append(12).OrderBy(id => id), Ids(result.Copy));
+        }
+
+        [Fact]
+        public void AFailedSaveIsReported()
+        {
+            string warning = "<Failure OnDelete=\"4\" Severity=\"Warning\" Description=\"Viewport lost\"/>";
+
+            var result = Upgrade(Views + warning, false, options => options.DeleteSheets = true,
+                (revitApp, output) => revitApp.FailuresProcessing += (sender, e) => Directory.Delete(output, true));
+
+            Assert.Equal(UpgradeFailureType.UnableToSaveDocument, result.Graph.GetMainModels().Single().UpgradeFailureType);
+        }
+
+        [Fact]
+        public void TheViewsToKeepHoldNoInvalidId()
+        {
+            string model = Models.Write(Models.NewFolder() + "/Main.rvt", Views + "<Element Id=\"17\" Class=\"Viewport\" ViewId=\"14\"/>");
+            Application revitApp = new Application();
+            Document doc = revitApp.OpenDocumentFile(ModelPathUtils.ConvertUserVisiblePathToModelPath(model), new OpenOptions());
+
+            ICollection<ElementId> toKeep = new eTransmitUpgradeOMatic(revitApp).getViewsOnSheets(doc);
+
+            Assert.DoesNotContain(ElementId.InvalidElementId, toKeep);
+            Assert.Equal(new[] { "1", "14", "2", "3", "4", "6" }, toKeep.Select(id => id.ToString()).Distinct().OrderBy(id => id));
+        }
     }
 }
