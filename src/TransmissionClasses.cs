@@ -883,8 +883,8 @@ namespace eTransmitForRevitDB
          m_worksets = upgradeSettings.RemoveWorksets;
          m_purge = upgradeSettings.PurgeUnused;
          m_sheets = upgradeSettings.DeleteSheets;
-         // Only this constructor sets both sheet option objects. The other constructors leave them
-         // null.
+         // This constructor and the copy constructor set both sheet options. The other
+         // constructors leave them at IncludeAllViews.
          m_includeSheetsOptions = upgradeSettings.IncludeSheetsOptions;
          m_removeSheetsOptions = upgradeSettings.RemoveSheetsOptions;
          m_excludedViewsTypes = excludedViewsTypes;
@@ -944,8 +944,10 @@ namespace eTransmitForRevitDB
          m_worksets = other.RemoveWorksets;
          m_sheets = other.DeleteSheets;
          m_excludedViewsTypes = other.CustomizedViewTypes;
-         // Additional files and sheet options are not carried over from other. The copy starts
-         // with an empty additional-file list and null sheet options.
+         m_includeSheetsOptions = other.IncludeSheetsOptions;
+         m_removeSheetsOptions = other.RemoveSheetOptions;
+         // Additional files are not carried over from other. The copy starts with an empty
+         // additional-file list.
          m_additionalFiles = new List<string>();
          m_includeDateTime = other.IncludeDateTime;
          m_multipleOutputDirectories = other.MultipleOutputDirectories;

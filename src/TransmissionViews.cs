@@ -30,6 +30,7 @@ namespace eTransmitForRevitDB
         public void setTransmissionViewsByJournal(IDictionary<string, string> journalData)
         {
             initializeIncludedViews();
+            m_excludedViews.Clear();
             string ifIncluded = "";
             List<string> viewTypeNames = getIncludedTypeNames();
             foreach (string viewType in viewTypeNames)
