@@ -21,10 +21,6 @@ namespace Autodesk.Revit.ApplicationServices
         public void CopyModel(ModelPath source, string destinationFilePath, bool overwrite)
         {
             string sourceFile = source.GetFileOnDisk();
-            if (!File.Exists(sourceFile))
-            {
-                throw new Autodesk.Revit.Exceptions.ApplicationException("No file at " + source);
-            }
             if (File.Exists(destinationFilePath) && !overwrite)
             {
                 throw new FileArgumentAlreadyExistsException(destinationFilePath + " already exists");

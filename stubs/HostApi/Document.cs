@@ -246,7 +246,7 @@ namespace Autodesk.Revit.DB
         {
             HashSet<ElementId> present = new HashSet<ElementId>(m_elements.Select(e => e.Id));
             return new HashSet<ElementId>(m_elements
-                .Where(e => classNames.Contains(e.ClassName) && !e.IdsOf("UsedBy").Any(present.Contains))
+                .Where(e => classNames.Contains(e.ClassName) && !Element.ReadIds(e.Entry, "UsedBy").Any(present.Contains))
                 .Select(e => e.Id));
         }
     }

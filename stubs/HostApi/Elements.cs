@@ -162,11 +162,11 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>
-        /// The ids that an attribute lists, separated by spaces.
+        /// The ids that an entry's attribute lists, separated by spaces.
         /// </summary>
-        internal IEnumerable<ElementId> IdsOf(string attribute)
+        internal static IEnumerable<ElementId> ReadIds(XElement entry, string attribute)
         {
-            string ids = (string)m_entry.Attribute(attribute) ?? "";
+            string ids = (string)entry.Attribute(attribute) ?? "";
             return ids.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(id => new ElementId(long.Parse(id)));
         }
 

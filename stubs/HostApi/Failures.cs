@@ -60,7 +60,7 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> GetAdditionalElementIds()
         {
-            return new Element(m_entry).IdsOf("Additional").ToList();
+            return Element.ReadIds(m_entry, "Additional").ToList();
         }
     }
 

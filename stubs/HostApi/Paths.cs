@@ -48,13 +48,18 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>
-        /// The file on disk that holds the model. Server models live under the folder that
-        /// REVIT_SERVER_ROOT names; an unset root or a missing server model throws.
+        /// The file on disk that holds the model; a missing one throws. Server models live under
+        /// the folder that REVIT_SERVER_ROOT names; an unset root or a missing server model throws
+        /// a RevitServerException.
         /// </summary>
         internal string GetFileOnDisk()
         {
             if (!ServerPath)
             {
+                if (!File.Exists(m_userVisiblePath))
+                {
+                    throw new Autodesk.Revit.Exceptions.ApplicationException("No file at " + m_userVisiblePath);
+                }
                 return m_userVisiblePath;
             }
             string root = Environment.GetEnvironmentVariable("REVIT_SERVER_ROOT");

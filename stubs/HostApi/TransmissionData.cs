@@ -229,10 +229,6 @@ namespace Autodesk.Revit.DB
         internal static XDocument Load(ModelPath path)
         {
             string file = path.GetFileOnDisk();
-            if (!File.Exists(file))
-            {
-                throw new Autodesk.Revit.Exceptions.ApplicationException("No file at " + path);
-            }
             try
             {
                 XDocument model = XDocument.Load(file);
