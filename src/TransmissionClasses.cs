@@ -188,7 +188,7 @@ namespace eTransmitForRevitDB
       /// <returns></returns>
       public long GetTotalIncludedFileSize()
       {
-         // Excluded files, whether ExcludedByType or ExcludedByParents, are left out. The total is
+         // Excluded files, whether ExcludedByType, ExcludedByParents or un-included, are left out. The total is
          // a long, so large models do not overflow an int.
          return m_files.Where(ifIncludeNode).Aggregate(0L, (size, node) => size + node.GetReferencedFile().Size);
       }
@@ -300,7 +300,7 @@ namespace eTransmitForRevitDB
             return false;
          }
          if (existingFile.GetTransmissionStatus() == FileTransmissionStatus.ExcludedByParents
-            || existingFile.GetTransmissionStatus() == FileTransmissionStatus.ExcludedByType)
+            || existingFile.GetTransmissionStatus() == FileTransmissionStatus.ExcludedByType || !existingFile.Included)
          {
             return false;
          }
@@ -738,7 +738,7 @@ namespace eTransmitForRevitDB
                   foreach (int parentIdx in parentListIdxs)
                   {
                      AReferencedFile parentFile = m_files[parentIdx].GetReferencedFile();
-                     if (parentFile.GetTransmissionStatus() != FileTransmissionStatus.ExcludedByParents && parentFile.GetTransmissionStatus() != FileTransmissionStatus.ExcludedByType)
+                     if (parentFile.GetTransmissionStatus() != FileTransmissionStatus.ExcludedByParents && parentFile.GetTransmissionStatus() != FileTransmissionStatus.ExcludedByType && parentFile.Included)
                      {
                         atLeastOneParent = true;
                         break;
@@ -824,7 +824,7 @@ namespace eTransmitForRevitDB
       private bool ifIncludeNode(TransmissionNode node)
       {
          if (node.GetReferencedFile().GetTransmissionStatus() == FileTransmissionStatus.ExcludedByParents
-                   || node.GetReferencedFile().GetTransmissionStatus() == FileTransmissionStatus.ExcludedByType)
+                   || node.GetReferencedFile().GetTransmissionStatus() == FileTransmissionStatus.ExcludedByType || !node.GetReferencedFile().Included)
          {
             return false;
          }

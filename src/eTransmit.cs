@@ -233,9 +233,9 @@ namespace eTransmitForRevitDB
                 // This is reset for each file. With several output folders, the last copy's
                 // upgrade result is kept.
                 UpgradeFailureType upgradeFailureType = UpgradeFailureType.UpgradeNotSelected;
-                // Files already tried are skipped. After cancellation, the remaining files stay
-                // NotTried.
-                if (e.Current.GetTransmissionStatus() == FileTransmissionStatus.NotTried
+                // Files already tried and un-included files are skipped. After cancellation, the
+                // remaining files stay NotTried.
+                if (e.Current.GetTransmissionStatus() == FileTransmissionStatus.NotTried && e.Current.Included
                         && !handler.CancelOperation())
                 {
                     Dictionary<String, TransmissionFailureType> failures = new Dictionary<string, TransmissionFailureType>();

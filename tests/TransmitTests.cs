@@ -132,5 +132,29 @@ namespace eTransmitForRevitDB.Tests
             site.Included = true;
             Assert.Throws<System.InvalidOperationException>(() => site.Included = false);
         }
+
+        [Fact]
+        public void AnUnincludedFileAndWhatOnlyItLinksAreLeftOut()
+        {
+            string dir = Models.NewFolder();
+            Directory.CreateDirectory(dir + "/site");
+            File.WriteAllText(dir + "/site/keys.txt", "keys");
+            Models.Write(dir + "/a/Links/Core.rvt", "");
+            Models.Write(dir + "/a/Links/Tower.rvt", Models.Link(1, "KeynoteTable", dir + "/site/keys.txt") + Models.Link(2, "RevitLink", "Core.rvt", "Relative"));
+            string main = Models.Write(dir + "/a/Main.rvt", Models.Link(1, "RevitLink", "Links/Tower.rvt", "Relative"));
+            Application revitApp = new Application();
+            TransmissionGraph graph = Models.Graph(revitApp, main);
+
+            Models.Node(graph, dir + "/a/Links/Tower.rvt").Included = false;
+            graph.ExcludeParentlessFiles();
+            new eTransmit(revitApp).TransmitFiles(graph, new TransmissionOptions(dir + "/out", Models.LinkTypes), new TransmissionCallbackHandler());
+
+            Assert.Equal(1, graph.GetIncludedFileCount());
+            Assert.Equal(FileTransmissionStatus.NotTried, Models.Node(graph, dir + "/a/Links/Tower.rvt").GetTransmissionStatus());
+            Assert.Equal(FileTransmissionStatus.ExcludedByParents, Models.Node(graph, dir + "/site/keys.txt").GetTransmissionStatus());
+            Assert.Equal(FileTransmissionStatus.ExcludedByParents, Models.Node(graph, dir + "/a/Links/Core.rvt").GetTransmissionStatus());
+            Assert.Equal(new[] { "Main.rvt" }, Directory.GetFiles(dir + "/out/Main").Select(Path.GetFileName));
+            Assert.Equal(("Links/Tower.rvt", "Relative", "Unloaded"), Models.LinkOf(dir + "/out/Main/Main.rvt", 1));
+        }
     }
 }
