@@ -321,9 +321,9 @@ namespace eTransmitForRevitDB
         {
             try
             {
-                int countPrev = 0;
+                HashSet<ElementId> previousUnused = new HashSet<ElementId>();
                 // Deleting unused items can leave others unused, so the lists are rebuilt each
-                // round until nothing is left or the count stops changing.
+                // round until nothing is left or a round finds the same elements as the last.
                 while (true)
                 {
                     HashSet<ElementId> allUnused = new HashSet<ElementId>();
@@ -370,13 +370,13 @@ namespace eTransmitForRevitDB
                         allUnused.Remove(unUsed);
                     }
 
-                    // An unchanged count is taken as no progress and ends the loop; for example 12
-                    // in one round, then 12 again, stops without a second deletion.
-                    if ((allUnused.Count == countPrev) || (allUnused.Count == 0))
+                    // The same elements again are taken as no progress and end the loop, for
+                    // example when the last round's deletion was rolled back.
+                    if (allUnused.SetEquals(previousUnused) || (allUnused.Count == 0))
                     {
                         break;
                     }
-                    countPrev = allUnused.Count;
+                    previousUnused = allUnused;
 
                     // One transaction per round, so earlier rounds stay committed if a later one
                     // throws.

@@ -24,10 +24,11 @@ namespace eTransmitForRevitDB.Tests
             + "<Element Id=\"13\" Class=\"View\" Name=\"Level 2\" ViewType=\"FloorPlan\"/>"
             + "<Element Id=\"14\" Class=\"View\" Name=\"Section A\" ViewType=\"Section\"/>";
 
-        private const string Content = "<Element Id=\"10\" Class=\"Family\" Name=\"Door\" UsedBy=\"11\"/>"
+        private const string Chain = "<Element Id=\"10\" Class=\"Family\" Name=\"Door\" UsedBy=\"11\"/>"
             + "<Element Id=\"11\" Class=\"Symbol\" Name=\"Door 900\"/>"
-            + "<Element Id=\"12\" Class=\"Material\" Name=\"Glass\" NonDeletable=\"true\"/>"
-            + "<Element Id=\"15\" Class=\"Symbol\" Name=\"Door 1000\"/>";
+            + "<Element Id=\"12\" Class=\"Material\" Name=\"Glass\" NonDeletable=\"true\"/>";
+
+        private const string Content = Chain + "<Element Id=\"15\" Class=\"Symbol\" Name=\"Door 1000\"/>";
 
         /// <summary>
         /// Transmits one main model with open-and-upgrade on; returns the graph and the copy.
@@ -90,7 +91,7 @@ namespace eTransmitForRevitDB.Tests
         [Fact]
         public void PurgingGoesRoundByRoundAndRemovingWorksetsDetaches()
         {
-            var result = Upgrade(Views + Content, true, options =>
+            var result = Upgrade(Views + Chain, true, options =>
             {
                 options.PurgeUnused = true;
                 options.RemoveWorksets = true;
