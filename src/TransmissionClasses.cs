@@ -323,12 +323,12 @@ namespace eTransmitForRevitDB
       public bool FileIsDuplicate(ModelPath sourceModelPath, ModelPath path, Autodesk.Revit.ApplicationServices.Application revitApp)
       {
          // With multiple output directories, only names under the given source model are compared,
-         // since each root gets its own output folder. Otherwise every root's map is searched,
-         // because all files share one folder.
+         // since each root gets its own output folder. Otherwise, or when the source model path is
+         // empty (one output folder), every root's map is searched, because all files share one folder.
          try
          {
             string shortName = AReferencedFile.GetShortName(path);
-            if (m_options.MultipleOutputDirectories)
+            if (m_options.MultipleOutputDirectories && !sourceModelPath.Empty)
             {
                if (m_pathMaps.TryGetValue(sourceModelPath, out IDictionary<string, ModelPath> boxedHash))
                {

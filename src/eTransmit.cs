@@ -156,7 +156,7 @@ namespace eTransmitForRevitDB
                         AReferencedFile fileGraphObject = graph.GetReferencedFile(childFile.GetPath());
 
                         // With a single output folder there is no source model, and an empty path
-                        // stands in as the parent.
+                        // stands in as the parent, so every main model's names are compared.
                         ModelPath _parentPath = new ModelPath("");
                         if (sourceModel != null)
                         {

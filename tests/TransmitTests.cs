@@ -56,8 +56,10 @@ namespace eTransmitForRevitDB.Tests
             Assert.Equal(("Shared.rvt", "Relative", "Loaded"), Models.LinkOf(output + "/Second/Second.rvt", 1));
         }
 
-        [Fact]
-        public void ASecondLinkWithTheSameShortNameKeepsItsOwnPathUnloaded()
+        [Theory]
+        [InlineData(true, "/out/Main")]
+        [InlineData(false, "/out")]
+        public void ASecondLinkWithTheSameShortNameKeepsItsOwnPathUnloaded(bool multipleOutputDirectories, string output)
         {
             string dir = Models.NewFolder();
             string first = Models.Write(dir + "/a/Door.rvt", "");
@@ -66,10 +68,12 @@ namespace eTransmitForRevitDB.Tests
             Application revitApp = new Application();
             TransmissionGraph graph = Models.Graph(revitApp, main);
 
-            new eTransmit(revitApp).TransmitFiles(graph, new TransmissionOptions(dir + "/out", Models.LinkTypes), new TransmissionCallbackHandler());
+            TransmissionOptions options = new TransmissionOptions(dir + "/out", Models.LinkTypes) { MultipleOutputDirectories = multipleOutputDirectories };
 
-            Assert.Equal(("Door.rvt", "Relative", "Loaded"), Models.LinkOf(dir + "/out/Main/Main.rvt", 1));
-            Assert.Equal((second, "Absolute", "Unloaded"), Models.LinkOf(dir + "/out/Main/Main.rvt", 2));
+            new eTransmit(revitApp).TransmitFiles(graph, options, new TransmissionCallbackHandler());
+
+            Assert.Equal(("Door.rvt", "Relative", "Loaded"), Models.LinkOf(dir + output + "/Main.rvt", 1));
+            Assert.Equal((second, "Absolute", "Unloaded"), Models.LinkOf(dir + output + "/Main.rvt", 2));
         }
 
         /// <summary>

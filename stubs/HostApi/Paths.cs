@@ -37,6 +37,11 @@ namespace Autodesk.Revit.DB
             get { return m_server ?? ""; }
         }
 
+        public bool Empty
+        {
+            get { return string.IsNullOrEmpty(m_userVisiblePath); }
+        }
+
         public int Compare(ModelPath other)
         {
             return string.CompareOrdinal(m_userVisiblePath, other.m_userVisiblePath);
