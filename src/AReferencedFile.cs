@@ -187,7 +187,9 @@ namespace eTransmitForRevitDB
 
                 try
                 {
-                    HttpWebResponse httpResp = httpReq.GetResponse() as HttpWebResponse;
+                    // Disposed when the block is left, also when reading fails, so the connection
+                    // is released.
+                    using HttpWebResponse httpResp = httpReq.GetResponse() as HttpWebResponse;
                     HttpStatusCode status = httpResp.StatusCode;
 
                     StreamReader respStreamReader = new StreamReader(httpResp.GetResponseStream());

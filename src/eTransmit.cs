@@ -268,11 +268,13 @@ namespace eTransmitForRevitDB
                         }
                     } catch (Exception ex)
                     {
-                        // An unexpected exception ends this file's copies but not the loop.
-                        // Results already gathered are still applied below.
+                        // An unexpected exception ends this file's copies but not the loop. It is
+                        // recorded as UnknownError, under an empty key beside the results already
+                        // gathered, so the file is marked Failed below.
                         m_revitApp.WriteJournalComment(
                             "eTransmit - Transmitting a single file failed in an unexpected way. File was " +
                             e.Current.GetLongName() + ". Extended message follows: " + ex.Message, true);                       
+                        failures.TryAdd(String.Empty, TransmissionFailureType.UnknownError);
                     }
 
                     handler.PostTransmitFile(e.Current, graph);

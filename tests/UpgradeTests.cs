@@ -86,6 +86,11 @@ namespace eTransmitForRevitDB.Tests
             Assert.Equal("ViewDrafting", (string)Models.Entry(result.Copy, "Element", 10).Attribute("Class"));
             XElement note = Models.Entry(result.Copy, "Element", 11);
             Assert.Equal(("TextNote", "10", "DraftingText"), ((string)note.Attribute("Class"), (string)note.Attribute("ViewId"), (string)note.Attribute("Text")));
+
+            var withoutType = Upgrade("<Element Id=\"9\" Class=\"TextNoteType\" Name=\"2.5mm\"/>", false, options => { });
+
+            AReferencedFile main = withoutType.Graph.GetMainModels().Single();
+            Assert.Equal((FileTransmissionStatus.Failed, TransmissionFailureType.UnknownError), (main.GetTransmissionStatus(), main.TransmissionFailureType));
         }
 
         [Fact]
