@@ -635,8 +635,8 @@ namespace eTransmitForRevitDB
         {
             try
             {
-                bool bHasNonResolvedErrors = true;
-                bool beSomeResolution = false;
+                bool nothingRolledBack = true;
+                bool anyResolved = false;
 
                 FailuresAccessor failureAccessor = e.GetFailuresAccessor();
                 //Get all warnings
@@ -644,38 +644,38 @@ namespace eTransmitForRevitDB
                 // Throws if CurrentDocName has no entry; the catch below only journals it, and
                 // failures then go unrecorded and unhandled.
                 HashSet<FailureStorage> docErrors = m_errors[docPath];
-                IList<FailureMessageAccessor> failMessListPost1 = failureAccessor.GetFailureMessages();
-                foreach (FailureMessageAccessor failMessPost1 in failMessListPost1)
+                IList<FailureMessageAccessor> failMessList = failureAccessor.GetFailureMessages();
+                foreach (FailureMessageAccessor failMess in failMessList)
                 {
-                    docErrors.Add(new FailureStorage(failMessPost1, failureAccessor.GetDocument()));                   
+                    docErrors.Add(new FailureStorage(failMess, failureAccessor.GetDocument()));                   
 
-                    if (failMessPost1.GetSeverity() == FailureSeverity.DocumentCorruption)
+                    if (failMess.GetSeverity() == FailureSeverity.DocumentCorruption)
                     {
-                        bHasNonResolvedErrors = false;
+                        nothingRolledBack = false;
                         failureAccessor.RollBackPendingTransaction();
                     }
-                    else if (failMessPost1.GetSeverity() == FailureSeverity.Warning)
+                    else if (failMess.GetSeverity() == FailureSeverity.Warning)
                     {
-                        failureAccessor.DeleteWarning(failMessPost1);
+                        failureAccessor.DeleteWarning(failMess);
                     }
                     else
                     {
-                        if (!failMessPost1.HasResolutions())
+                        if (!failMess.HasResolutions())
                         {
-                            bHasNonResolvedErrors = false;
+                            nothingRolledBack = false;
                             failureAccessor.RollBackPendingTransaction();
                         }
                         else
                         {
-                            beSomeResolution = true;
-                            failureAccessor.ResolveFailure(failMessPost1);
+                            anyResolved = true;
+                            failureAccessor.ResolveFailure(failMess);
                         }
                     }
                 }
 
                 // Proceed with commit is set only when some error was resolved and nothing was
                 // rolled back; otherwise the default result stands.
-                if (bHasNonResolvedErrors && beSomeResolution)
+                if (nothingRolledBack && anyResolved)
                 {
                     e.SetProcessingResult(FailureProcessingResult.ProceedWithCommit);
                 }
