@@ -180,7 +180,7 @@ namespace eTransmitForRevitDB
                 httpReq.Timeout = 180000;
                 // The admin service expects these identifying headers. Each lookup sends a new
                 // operation GUID.
-                httpReq.Headers.Add("User-Name", "eTransmit add-in"); ;
+                httpReq.Headers.Add("User-Name", "eTransmit add-in");
                 httpReq.Headers.Add("User-Machine-Name", System.Environment.MachineName);
                 httpReq.Headers.Add("Operation-GUID", Guid.NewGuid().ToString());
                 httpReq.Headers.Add("API-Version", "1.0");
@@ -190,7 +190,6 @@ namespace eTransmitForRevitDB
                     // Disposed when the block is left, also when reading fails, so the connection
                     // is released.
                     using HttpWebResponse httpResp = httpReq.GetResponse() as HttpWebResponse;
-                    HttpStatusCode status = httpResp.StatusCode;
 
                     StreamReader respStreamReader = new StreamReader(httpResp.GetResponseStream());
                     string jSonResp = respStreamReader.ReadToEnd();

@@ -402,8 +402,7 @@ namespace eTransmitForRevitDB
          {
             // Example: "C:\a\test.ifc.rvt" has 17 characters; the last 4 are removed, giving
             // "C:\a\test.ifc".
-            int charIndex = nodeFilePathString.Length;
-            string newIfcName = nodeFilePathString.Remove(charIndex - ".rvt".Length, ".rvt".Length);
+            string newIfcName = nodeFilePathString.Remove(nodeFilePathString.Length - ".rvt".Length, ".rvt".Length);
             additionalFiles.Add(newIfcName);
          }
 

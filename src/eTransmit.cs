@@ -135,10 +135,9 @@ namespace eTransmitForRevitDB
                         ". Extended message follows: " + e.Message, true);
                 }
 
-                bool ifOpenAndUpgrade = options.OpenAndUpgrade;
                 // Upgrading happens only when the data could be read, and before the links are
                 // rewritten.
-                if (ifOpenAndUpgrade && data != null)
+                if (options.OpenAndUpgrade && data != null)
                 {
                     upgradeFailureType = m_upgradeOMatic.openUpgradeSave(copyPath, options);
                 }

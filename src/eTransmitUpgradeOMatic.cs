@@ -719,7 +719,7 @@ namespace eTransmitForRevitDB
 
                 // Placed at the origin; the text gives the otherwise empty document a visible
                 // content.
-                Autodesk.Revit.DB.TextNote note = Autodesk.Revit.DB.TextNote.Create(doc, view.Id, XYZ.Zero, eTransmitResourceForDb.DraftingText, opts);
+                Autodesk.Revit.DB.TextNote.Create(doc, view.Id, XYZ.Zero, eTransmitResourceForDb.DraftingText, opts);
 
                 t.Commit();
             }
@@ -728,7 +728,6 @@ namespace eTransmitForRevitDB
 
         private ElementId GetTypeForViewFamily(ViewFamily viewFamily, Autodesk.Revit.DB.Document doc)
         {
-            ElementFilter filter = new ElementClassFilter(typeof(ViewFamilyType));
             FilteredElementCollector viewFamilyTypeCollector = new FilteredElementCollector(doc);
             ICollection<Element> allViewFamilyTypes = viewFamilyTypeCollector.OfClass(typeof(ViewFamilyType)).ToElements();
             foreach (ViewFamilyType vft in allViewFamilyTypes)
@@ -765,8 +764,7 @@ namespace eTransmitForRevitDB
 
                 if (par != null && par.HasValue)
                 {
-                    ElementId eID = par.AsElementId();
-                    return eID;
+                    return par.AsElementId();
                 }
             }
             // Also returned for a null view, so callers cannot tell the two cases apart.

@@ -323,17 +323,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ElementFilter
-    {
-    }
-
-    public class ElementClassFilter : ElementFilter
-    {
-        public ElementClassFilter(Type type)
-        {
-        }
-    }
-
     /// <summary>
     /// The document's elements, narrowed by class.
     /// </summary>
