@@ -156,15 +156,15 @@ namespace eTransmitForRevitDB
 
                         // With a single output folder there is no source model, and an empty path
                         // stands in as the parent, so every main model's names are compared.
-                        ModelPath _parentPath = new ModelPath("");
+                        ModelPath parentPath = new ModelPath("");
                         if (sourceModel != null)
                         {
-                            _parentPath = sourceModel.GetPath();
+                            parentPath = sourceModel.GetPath();
                         }
                         // A reference is kept only if it is included, not a duplicate for this
                         // parent, and was found. Otherwise Revit, CAD and decal links are set back
                         // to their original path and not loaded, and other types stay unchanged.
-                        if (!(graph.FileIsIncluded(child, aPath) && !graph.FileIsDuplicate(_parentPath, childFile.GetPath(), m_revitApp) &&
+                        if (!(graph.FileIsIncluded(child, aPath) && !graph.FileIsDuplicate(parentPath, childFile.GetPath(), m_revitApp) &&
                                                 fileGraphObject.InspectionFailureType != InspectionFailureType.FileNotFound))
                         {
                             ExternalFileReferenceType myEfrType  = child.ExternalFileReferenceType;

@@ -704,7 +704,7 @@ namespace eTransmitForRevitDB
         //Add a drafting view to the document and set the text to DraftingText
         private void addDraftingViewToDocument(Autodesk.Revit.DB.Document doc)
         {
-            // Returns ElementId(-1) when no drafting view type exists; Create would then fail and,
+            // Returns InvalidElementId when no drafting view type exists; Create would then fail and,
             // with no catch here, the exception leaves openUpgradeSave.
             ElementId typeId = GetTypeForViewFamily(ViewFamily.Drafting, doc);
             using (Transaction t = new Transaction(doc, "add a draftview"))
@@ -737,7 +737,7 @@ namespace eTransmitForRevitDB
             }
 
             // The failure value used when no type of the family is found.
-            return new ElementId(-1);
+            return ElementId.InvalidElementId;
         }
 
         //Return true if a view is a user view, false if it is a browser view or a template
